@@ -30,7 +30,7 @@ public sealed class LicenseService : IDisposable
         // "api/v1/..." would replace the last path segment.
         _http = new HttpClient
         {
-            BaseAddress = new Uri("https://license.example".TrimEnd('/') + "/"),
+            BaseAddress = new Uri(settings.Current.License.ServerUrl.TrimEnd('/') + "/"),
             Timeout = TimeSpan.FromSeconds(12)
         };
         _http.DefaultRequestHeaders.UserAgent.ParseAdd("MiteVio/1.0.6");
