@@ -7,7 +7,7 @@ namespace MiteVio.Stubs.Pbx;
 
 /// <summary>
 /// Stand-in for the PBX, which can't be had here: a small working AMI server on a loopback port. It
-/// sends the banner, checks Login (closing the link on a wrong username or secret, as Asterisk does),
+/// sends the banner, checks Login (closing the link on a wrong username or secret),
 /// answers Ping and Logoff, refuses other actions before login, and pushes event blocks to every
 /// logged-in client.
 /// </summary>
@@ -107,7 +107,7 @@ public sealed class PbxServer : IAsyncDisposable
         _sessions[tcp] = session;
         try
         {
-            await session.WriteAsync("Asterisk Call Manager/5.0.1\r\n");
+            await session.WriteAsync("PBX stand-in ready\r\n");
             using StreamReader reader = new(tcp.GetStream(), new UTF8Encoding(false));
             Dictionary<string, string> action = new(StringComparer.OrdinalIgnoreCase);
             while (await reader.ReadLineAsync(_stop.Token) is { } line)
@@ -141,38 +141,37 @@ public sealed class PbxServer : IAsyncDisposable
     /// </summary>
     private async Task<bool> AnswerAsync(Session session, Dictionary<string, string> action)
     {
-        var id = action.TryGetValue("ActionID", out var actionId) ? $"ActionID: {actionId}\r\n" : "";
         var name = action.GetValueOrDefault("Action", "");
         if (name.Equals("Login", StringComparison.OrdinalIgnoreCase))
         {
             if (action.GetValueOrDefault("Username") != _username || action.GetValueOrDefault("Secret") != _secret)
             {
-                await session.WriteAsync($"Response: Error\r\n{id}Message: Authentication failed\r\n\r\n");
+                await session.WriteAsync("Response: Error\r\nMessage: Wrong username or secret\r\n\r\n");
                 return false;
             }
-            await session.WriteAsync($"Response: Success\r\n{id}Message: Authentication accepted\r\n\r\n");
+            await session.WriteAsync("Response: Success\r\nMessage: Logged in\r\n\r\n");
             session.LoggedIn = true;
             Interlocked.Increment(ref _logins);
             return true;
         }
         if (!session.LoggedIn)
         {
-            await session.WriteAsync($"Response: Error\r\n{id}Message: Permission denied\r\n\r\n");
+            await session.WriteAsync("Response: Error\r\nMessage: Log in first\r\n\r\n");
             return true;
         }
         if (name.Equals("Ping", StringComparison.OrdinalIgnoreCase))
         {
             Interlocked.Increment(ref _pings);
-            await session.WriteAsync($"Response: Success\r\n{id}Ping: Pong\r\nTimestamp: {DateTimeOffset.UtcNow.ToUnixTimeSeconds()}.000000\r\n\r\n");
+            await session.WriteAsync("Response: Success\r\n\r\n");
             return true;
         }
         if (name.Equals("Logoff", StringComparison.OrdinalIgnoreCase))
         {
             Interlocked.Increment(ref _logoffs);
-            await session.WriteAsync($"Response: Goodbye\r\n{id}Message: Thanks for all the fish.\r\n\r\n");
+            await session.WriteAsync("Response: Success\r\nMessage: Logged off\r\n\r\n");
             return false;
         }
-        await session.WriteAsync($"Response: Error\r\n{id}Message: Invalid/unknown command\r\n\r\n");
+        await session.WriteAsync("Response: Error\r\nMessage: Unknown action\r\n\r\n");
         return true;
     }
 

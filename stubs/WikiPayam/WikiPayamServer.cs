@@ -27,6 +27,7 @@ public sealed class WikiPayamServer : IDisposable
     private readonly List<SentSms> _sent = new();
     private readonly object _sync = new();
     private Task? _loop;
+    private volatile bool _closed;
     private int _balance;
     private int _nextId = 1;
 
@@ -71,6 +72,7 @@ public sealed class WikiPayamServer : IDisposable
     /// </summary>
     public void Stop()
     {
+        _closed = true;
         _listener.Close();
         _loop?.Wait(TimeSpan.FromSeconds(2));
     }
@@ -95,7 +97,7 @@ public sealed class WikiPayamServer : IDisposable
             {
                 context = await _listener.GetContextAsync();
             }
-            catch (Exception) when (!_listener.IsListening)
+            catch (Exception) when (_closed)
             {
                 return;
             }

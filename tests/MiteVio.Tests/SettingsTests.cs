@@ -1,3 +1,5 @@
+using AsteriskCallerPopup.Helpers;
+using AsteriskCallerPopup.Models;
 using AsteriskCallerPopup.Services.Logging;
 using AsteriskCallerPopup.Services.Settings;
 using Xunit;
@@ -66,5 +68,13 @@ public class SettingsTests
         await settings.LoadAsync();
         Assert.Equal("", settings.Current.Asterisk.Username);
         Assert.Equal(5038, settings.Current.Asterisk.Port);
+    }
+
+    [Fact]
+    public void UrlPreviewFillsTheDomainOnceSlashedAndTheEscapedNumberWithoutRegardToCase()
+    {
+        Assert.Equal("https://crm.example/main/call_controller.cfm?tel=%2B98%2021",
+            UrlTemplateHelper.Build(new CallerPopupSettings().UrlTemplate, "crm.example/", "+98 21"));
+        Assert.Equal("https://crm.example/c?n=0912", UrlTemplateHelper.Build("https://{DOMAIN}/c?n={phone}", "crm.example", "0912"));
     }
 }

@@ -15,7 +15,8 @@ internal static class TestEnvironment
     internal static void UseTemporaryAppData()
     {
         var root = Path.Combine(Path.GetTempPath(), "MiteVio.Tests", Guid.NewGuid().ToString("N"));
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(root, "config"));
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(root, "data"));
+        // GetFolderPath gives "" for a folder that does not exist, so both are made here.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(root, "config")).FullName);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(root, "data")).FullName);
     }
 }
