@@ -522,12 +522,8 @@ public partial class SettingsWindow : Window
             // The test text fills placeholders case-insensitively with sample values: the receiver
             // number as caller, a fixed extension, the company name and the current local date and
             // time.
-            var message = SmsTemplateText.Text
-                .Replace("{caller_id}", SmsTestReceiverText.Text.Trim(), StringComparison.OrdinalIgnoreCase)
-                .Replace("{ext}", "101", StringComparison.OrdinalIgnoreCase)
-                .Replace("{company}", CustomerNameText.Text.Trim(), StringComparison.OrdinalIgnoreCase)
-                .Replace("{date}", DateTime.Now.ToString("yyyy/MM/dd"), StringComparison.OrdinalIgnoreCase)
-                .Replace("{time}", DateTime.Now.ToString("HH:mm:ss"), StringComparison.OrdinalIgnoreCase);
+            var message = SmsAutomationService.FillTemplate(
+                SmsTemplateText.Text, SmsTestReceiverText.Text.Trim(), "101", CustomerNameText.Text.Trim());
 
             var (_, responseMessage) = await _wikiPayam.SendAsync(
                 _settings.Current.WikiPayam,

@@ -28,6 +28,21 @@ public sealed class SmsAutomationService
         => SendIfAsync(call, mode => mode == SmsSendMode.AfterEveryIncomingCallEnds ||
                                      (mode == SmsSendMode.MissedCallsOnly && !call.WasAnswered));
 
+    /// <summary>
+    /// Fills the placeholders without regard to case, with the current local date and time. The
+    /// settings window's test send fills its text here too, so the test shows what callers get.
+    /// </summary>
+    public static string FillTemplate(string template, string callerId, string extension, string company)
+    {
+        var now = DateTime.Now;
+        return template
+            .Replace("{caller_id}", callerId, StringComparison.OrdinalIgnoreCase)
+            .Replace("{ext}", extension, StringComparison.OrdinalIgnoreCase)
+            .Replace("{company}", company, StringComparison.OrdinalIgnoreCase)
+            .Replace("{date}", now.ToString("yyyy/MM/dd"), StringComparison.OrdinalIgnoreCase)
+            .Replace("{time}", now.ToString("HH:mm:ss"), StringComparison.OrdinalIgnoreCase);
+    }
+
     private async Task SendIfAsync(CallInfo call, Func<SmsSendMode, bool> modeWants)
     {
         try
@@ -39,16 +54,7 @@ public sealed class SmsAutomationService
             if (sms.ExcludeInternalCalls && call.CallerNumber.Count(char.IsAsciiDigit) <= sms.InternalExtensionMaxLength)
                 return;
 
-            // Filled the way the settings window's test send fills it, so the test shows what
-            // callers get.
-            var now = DateTime.Now;
-            var text = sms.MessageTemplate
-                .Replace("{caller_id}", call.CallerNumber, StringComparison.OrdinalIgnoreCase)
-                .Replace("{ext}", call.DestinationExtension, StringComparison.OrdinalIgnoreCase)
-                .Replace("{company}", _settings.Current.Application.CustomerName, StringComparison.OrdinalIgnoreCase)
-                .Replace("{date}", now.ToString("yyyy/MM/dd"), StringComparison.OrdinalIgnoreCase)
-                .Replace("{time}", now.ToString("HH:mm:ss"), StringComparison.OrdinalIgnoreCase);
-
+            var text = FillTemplate(sms.MessageTemplate, call.CallerNumber, call.DestinationExtension, _settings.Current.Application.CustomerName);
             var (sent, message) = await _provider.SendAsync(sms, call.CallerNumber, text);
             if (!sent)
                 _log.Warn($"Call SMS to {call.CallerNumber} not sent: {message}");
