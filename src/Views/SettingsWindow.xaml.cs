@@ -377,9 +377,9 @@ public partial class SettingsWindow : Window
         try
         {
             var result = await _licenseService.DeactivateAsync();
-            // If the server could not be reached, local state is left untouched so the device slot
-            // is not dropped locally while still taken on the server.
-            if (!result.Online)
+            // If the server could not be reached or refused the release, local state is left
+            // untouched so the device slot is not dropped locally while still taken on the server.
+            if (!result.Online || licenseConfig.IsActivated)
             {
                 MessageBox.Show(result.Message, "آزادسازی لایسنس", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;

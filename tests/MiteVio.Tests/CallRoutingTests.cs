@@ -58,6 +58,7 @@ public sealed class CallRoutingTests
         Begin();
         End("ANSWER");
         End("ANSWER"); // a queue's inner Local leg reports its own answer
+        End("CANCEL"); // a ring group's other legs are cancelled once one answers
         Hangup("PJSIP/101-00000002", "1700000000.2"); // the extension's leg alone does not end the call
         Assert.Equal(["ringing", "answered"], _raised.Select(r => r.Stage));
         Hangup();

@@ -81,10 +81,11 @@ public sealed class CallEventRouter
             return;
 
         var dialStatus = message["DialStatus"];
-        call.FinalDisposition = dialStatus;
         // Once answered, the CANCEL the other ring-group legs report must not change the outcome.
         if (call.WasAnswered)
             return;
+
+        call.FinalDisposition = dialStatus;
 
         if (dialStatus == "ANSWER")
         {
