@@ -10,11 +10,11 @@ public static class UrlTemplateHelper
     {
         var safeDomain = (domain ?? "").Trim().TrimEnd('/');
         var safeTemplate = (template ?? "").Trim();
-        var builder = ReplaceIgnoreCase(safeTemplate, "{domain}", safeDomain);
+        var url = ReplaceIgnoreCase(safeTemplate, "{domain}", safeDomain);
         // The phone number is URI-escaped, so "+98 21" becomes "%2B98%2021".
-        builder = ReplaceIgnoreCase(builder, "{tel}", Uri.EscapeDataString(phone ?? ""));
+        url = ReplaceIgnoreCase(url, "{tel}", Uri.EscapeDataString(phone ?? ""));
         // {phone} is accepted as an alias for {tel}.
-        return ReplaceIgnoreCase(builder, "{phone}", Uri.EscapeDataString(phone ?? ""));
+        return ReplaceIgnoreCase(url, "{phone}", Uri.EscapeDataString(phone ?? ""));
     }
 
     private static string ReplaceIgnoreCase(string source, string token, string value)

@@ -416,11 +416,11 @@ public partial class SettingsWindow : Window
         {
             // Dates are shown in local time; a missing value shows a placeholder text.
             var expires = licenseConfig.ExpiresAtUtc?.ToLocalTime().ToString("yyyy/MM/dd") ?? "نامشخص";
-            var checked_ = licenseConfig.LastValidatedAtUtc?.ToLocalTime().ToString("yyyy/MM/dd HH:mm") ?? "نامشخص";
+            var lastChecked = licenseConfig.LastValidatedAtUtc?.ToLocalTime().ToString("yyyy/MM/dd HH:mm") ?? "نامشخص";
             var kind = trialActive ? "آزمایشی ۷ روزه" : "لایسنس خریداری‌شده";
             // The customer name is shown only for a paid licence that has one.
             var customer = trialActive || string.IsNullOrWhiteSpace(licenseConfig.LicensedCustomer) ? "" : $" | مشتری: {licenseConfig.LicensedCustomer}";
-            LicenseDetailsText.Text = $"نوع دسترسی: {kind} | اعتبار تا: {expires} | آخرین بررسی آنلاین: {checked_}{customer} | شناسه نصب: {licenseConfig.InstallationId}";
+            LicenseDetailsText.Text = $"نوع دسترسی: {kind} | اعتبار تا: {expires} | آخرین بررسی آنلاین: {lastChecked}{customer} | شناسه نصب: {licenseConfig.InstallationId}";
         }
         else
         {
@@ -540,7 +540,7 @@ public partial class SettingsWindow : Window
 
     private void PreviewUrlButton_Click(object sender, RoutedEventArgs e)
     {
-        System.Windows.MessageBox.Show(
+        MessageBox.Show(
             UrlTemplateHelper.Build(UrlTemplateText.Text, DomainText.Text, "09120000000"),
             "پیش‌نمایش URL",
             MessageBoxButton.OK,

@@ -8,7 +8,7 @@ using Xunit;
 namespace MiteVio.Tests;
 
 /// <summary>
-/// Jobs 5 and 8: SMS on calls and the settings window's checks, against the WikiPayam stand-in.
+/// SMS on calls and the settings window's checks, against the WikiPayam stand-in.
 /// </summary>
 public sealed class SmsTests : IDisposable
 {
